@@ -1,0 +1,50 @@
+using System;
+using System.Data.SqlClient;
+
+namespace DataMaxNet.Commands
+{
+	internal class CmdAddGlobalDomainBlock : NormalCommand
+	{
+		InsertBuilder _insert;
+
+		protected override UserCommand Clone()
+		{
+			return new CmdAddGlobalDomainBlock();
+		}
+
+		public override void Execute()
+		{
+			try
+			{
+				_insert = new InsertBuilder();
+				_insert.AddStringNonBlank("Ban", Fields[0]);
+				DBPool.QueueWork(new DBPool.DataOperation(Process));
+			}
+			catch(Exception e)
+			{
+				Nak(e.Message);
+				EndCommand();
+			}
+		}
+
+		void Process(SqlConnection sql)
+		{
+			SqlCommand cmd = new SqlCommand("INSERT INTO GlobalDomainBlocks " + _insert.Names + " VALUES " + _insert.Values, sql);
+			try
+			{
+				cmd.ExecuteNonQuery();
+				Ack();
+			}
+			catch(SqlException se)
+			{
+				if(se.Number == 2601)
+				{
+					Nak(Error.Integrity);
+				}
+				else
+					Nak(Error.InternalSystem);
+			}
+			EndCommand();
+		}
+	}
+}

@@ -1,0 +1,97 @@
+using System;
+using System.Data.SqlClient;
+
+//add a new user rule to the UserRule, UserRuleTest, UserRuleAction tables.
+//in: AddUserRule + userid + name + sequence + N|Y + testItem + headerName + TestType + testValue {test 2 *} + 0 + actionType + actionData + replyAddress + replyName + replySubject {action 2 *} + 0
+//out: Ack/Nak
+namespace DataMaxNet.Commands
+{
+	internal class CmdAddUserRule :NormalCommand
+	{
+		private string _command;
+
+		protected override UserCommand Clone()
+		{
+			return new CmdAddUserRule();
+		}
+
+		public override void Execute()
+		{
+			InsertBuilder insert=new InsertBuilder();
+			try
+			{
+				// The user ID goes on every rule, test and action row, and with the sequence it
+				// links the tests and actions to their rule.
+				int userid=int.Parse(Fields[0]);
+				insert.AddInt("UserID",userid);
+				insert.AddString("Name",Fields[1]);
+				int seq=int.Parse(Fields[2]);
+				insert.AddInt("Sequence",seq);
+				int _fieldIndex=3;
+				// A fourth field starting with Y or N is the enable flag; otherwise the rule is
+				// disabled and that field is read as the first test item.
+				if (Fields[3][0]=='Y' || Fields[3][0]=='N')
+					insert.AddBit("Enable",Fields[_fieldIndex++]);
+				else
+					insert.AddBit("Enable","N");
+				// The rule, test and action inserts are joined into one batch and run in a single
+				// ExecuteNonQuery.
+				_command="INSERT INTO UserRule "+insert.Names+" VALUES "+insert.Values+" ";
+				int testItem;
+				while (_fieldIndex<Fields.Length)
+				{
+					testItem=int.Parse(Fields[_fieldIndex++]);
+					// A test item of 0 ends the test list; each test takes four fields.
+					if (testItem==0) break;
+					insert=new InsertBuilder();
+					insert.AddInt("UserID",userid);
+					insert.AddInt("Sequence",seq);
+					insert.AddInt("TestItem",testItem);
+					insert.AddString("Header",Fields[_fieldIndex++]);
+					insert.AddInt("TestType",Fields[_fieldIndex++]);
+					insert.AddString("TestValue",Fields[_fieldIndex++]);
+					_command+="INSERT INTO UserRuleTest "+insert.Names+" VALUES "+insert.Values+" ";
+				}
+				int actionType;
+				while (_fieldIndex<Fields.Length)
+				{
+					actionType=int.Parse(Fields[_fieldIndex++]);
+					// An action type of 0 ends the action list; each action takes five fields.
+					if (actionType==0) break;
+					insert=new InsertBuilder();
+					insert.AddInt("UserID",userid);
+					insert.AddInt("Sequence",seq);
+					insert.AddInt("ActionType",actionType);
+					insert.AddString("ActionData",Fields[_fieldIndex++]);
+					insert.AddString("ReplyAddress",Fields[_fieldIndex++]);
+					insert.AddString("ReplyName",Fields[_fieldIndex++]);
+					insert.AddString("ReplySubject",Fields[_fieldIndex++]);
+					_command+="INSERT INTO UserRuleAction "+insert.Names+" VALUES "+insert.Values+" ";
+				}
+
+				DBPool.QueueWork(new DBPool.DataOperation(Process));
+			}
+			catch (Exception e)
+			{
+				Nak(e.Message);
+				EndCommand();
+			}
+		}
+
+		private void Process(SqlConnection sql)
+		{
+			SqlCommand cmd=new SqlCommand(_command,sql);
+			try
+			{
+				cmd.ExecuteNonQuery();
+				Ack();
+			}
+			catch (SqlException)
+			{
+				Nak(Error.InternalSystem);
+			}
+			
+			EndCommand();
+		}
+	}
+}

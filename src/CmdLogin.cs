@@ -1,0 +1,43 @@
+namespace DataMaxNet.Commands {
+	/// <summary>
+	/// Summary description for CmdLogin.
+	/// </summary>
+	internal class CmdLogin : QuickCommand {
+		protected override UserCommand Clone() {
+			return new CmdLogin();
+		}
+
+		public override void Execute() {
+			// Exactly one field, the password, is accepted.
+			if (Fields.Length != 1) {
+				Nak(Error.Syntax);
+				EndCommand();
+				return;
+			}
+			DBPool.QueueWork(new DBPool.DataOperation(Process));
+		}
+
+		private void Process(System.Data.SqlClient.SqlConnection sql) {
+			System.Data.SqlClient.SqlDataReader _rdr =
+				DBPool.ExecuteSingle(sql, "SELECT [Password] FROM MailMaxSettings");
+			if (_rdr.Read()) {
+				string password = _rdr.GetString(0);
+				string password2 = UserConnection.EncryptPassword(Fields[0]);
+				// The stored value is compared with the encrypted form of the supplied password,
+				// never the plain text.
+				if (password == password2) {
+					Parent.LoggedIn = true;
+					Ack();
+				} else {
+					// A wrong password closes the link once the Nak is flushed.
+					Parent.DisconnectWhenFlushed = true;
+					Nak(Error.BadPass);
+				}
+			} else {
+				Nak(Error.InternalSystem);
+			}
+			_rdr.Close();
+			EndCommand();
+		}
+	}
+}
