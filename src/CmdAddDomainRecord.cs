@@ -56,6 +56,7 @@ namespace DataMaxNet.Commands
 			catch(Exception e)
 			{
 				Nak(e.Message);
+				EndCommand();
 			}
 		}
 

@@ -31,7 +31,17 @@ namespace DataMaxNet.Commands
 			catch(Exception ex)
 			{
 				Nak(ex.Message);
+				EndCommand();
 			}
+		}
+
+		/// <summary>
+		/// Asks the maker's registration server; its refusal is the reply.
+		/// </summary>
+		private void Process(SqlConnection sql)
+		{
+			Nak(RegistrationServer.CallHome(_regNum, _doRegister));
+			EndCommand();
 		}
 	}
 }

@@ -26,6 +26,7 @@ namespace DataMaxNet.Commands
 			catch(Exception x)
 			{
 				Nak(x.Message);
+				EndCommand();
 			}
 		}
 

@@ -28,6 +28,7 @@ namespace DataMaxNet.Commands
 			catch(Exception x)
 			{
 				Nak(x.Message);
+				EndCommand();
 			}
 		}
 

@@ -24,6 +24,7 @@ namespace DataMaxNet.Commands
 			catch(Exception x)
 			{
 				Nak(x.Message);
+				EndCommand();
 			}
 		}
 

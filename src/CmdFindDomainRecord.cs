@@ -25,6 +25,7 @@ namespace DataMaxNet.Commands
             catch (System.Exception x)
             {
                 Nak (x.Message);
+                EndCommand ();
             }
         }
 

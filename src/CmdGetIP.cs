@@ -27,6 +27,7 @@ namespace DataMaxNet.Commands
 			catch (System.Exception x)
 			{
 				Nak (x.Message);
+				EndCommand ();
 			}
 		}
 

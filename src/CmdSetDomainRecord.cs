@@ -81,6 +81,7 @@ namespace DataMaxNet.Commands
 			catch( Exception e )
 			{
 				Nak( e.Message );
+				EndCommand();
 			}
 		}
 

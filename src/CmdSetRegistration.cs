@@ -14,6 +14,7 @@ namespace DataMaxNet.Commands {
 		public override void Execute() {
 			if (this.Fields.Length != 2) {
 				Nak(Error.Syntax);
+				EndCommand();
 				return;
 			}
 

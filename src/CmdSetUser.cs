@@ -52,6 +52,7 @@ namespace DataMaxNet.Commands {
 				DBPool.QueueWork(new DBPool.DataOperation(this.Process));
 			} catch (Exception e) {
 				Nak(e.Message);
+				EndCommand();
 			}
 		}
 

@@ -12,7 +12,7 @@ namespace DataMaxNet.Commands {
 		#region UserCommand implementation
 
 		protected override UserCommand Clone() {
-			return new CmdFindUser();
+			return new CmdVRFYUser();
 		}
 
 		public override void Execute() {
@@ -38,7 +38,7 @@ namespace DataMaxNet.Commands {
 
 			if (!rdr.Read()) {
 				rdr.Close();
-				TagReply("U");
+				TagReply("U\r\n");
 				EndCommand();
 				return;
 			} else {
@@ -63,7 +63,7 @@ namespace DataMaxNet.Commands {
 				fb += _localPart + "@" + _domainName;
 				TagReply(fb);
 			} else
-				TagReply("U");
+				TagReply("U\r\n");
 
 			rdr.Close();
 			EndCommand();

@@ -264,9 +264,14 @@ namespace DataMaxNet
                     request = (string)_commandQueue.Dequeue();
                 }
             }
-            if (request != null)
+            while (request != null)
             {
                 DoCommand(request);
+                // a request that starts no command (a ping, an error) goes on to the next one
+                lock (_commandQueue)
+                {
+                    request = (_currentCommand == null && _commandQueue.Count > 0) ? (string)_commandQueue.Dequeue() : null;
+                }
             }
         }
 
