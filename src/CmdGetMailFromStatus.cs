@@ -272,19 +272,20 @@ namespace DataMaxNet.Commands
 						messageByteLimit = reader.GetInt32(1);
 					}
 
-					// With PopBeforeSend on, authentication is waived unless the same IP connected
-					// within TimeToLive minutes; OverrideAuthFlag forces authentication back on.
+					// With PopBeforeSend on, authentication is waived when the same IP connected
+					// within TimeToLive minutes, and required otherwise; OverrideAuthFlag forces
+					// authentication back on.
 					if (reader.GetBoolean(2))
 					{
 						if (lastIP != _userIP
 								|| lastConnectionTime == 0
 								|| ( DataMax.UnixTime() - lastConnectionTime > reader.GetInt32(3) * 60))
 						{
-							requireAuth = false;
+							requireAuth = true;
 						}
 						else
 						{
-							requireAuth = true;
+							requireAuth = false;
 						}
 					}
 

@@ -30,20 +30,12 @@ public sealed class Server : IDisposable
 		start.ArgumentList.Add(Port.ToString());
 		start.ArgumentList.Add(db);
 		_process = Process.Start(start)!;
-		_process.OutputDataReceived += (sender, e) => { };
+		// Its first line tells that it listens.
+		TaskCompletionSource<string?> first = new TaskCompletionSource<string?>();
+		_process.OutputDataReceived += (sender, e) => first.TrySetResult(e.Data);
 		_process.BeginOutputReadLine();
-		for (int i = 0; ; i++)
-		{
-			try
-			{
-				new TcpClient("127.0.0.1", Port).Dispose();
-				return;
-			}
-			catch (SocketException) when (i < 100)
-			{
-				Thread.Sleep(100);
-			}
-		}
+		if (!first.Task.Wait(30000) || first.Task.Result?.Contains("Listening") != true)
+			throw new InvalidOperationException("The program did not start: " + first.Task.Result);
 	}
 
 	public void Dispose()
@@ -145,12 +137,33 @@ public abstract class ServerTest : IDisposable
 	}
 
 	/// <summary>
-	/// Adds a domain (23) with plain values; changes sets fields by their index in the request.
+	/// A listening IP (eight hex digits) that no other test uses.
 	/// </summary>
-	protected int AddDomain(string name, params (int Index, object Value)[] changes)
+	protected static string UniqueIP()
+	{
+		return (0x0A000000 + (Interlocked.Increment(ref _unique) & 0xFFFFFF)).ToString("X8");
+	}
+
+	/// <summary>
+	/// A domain's fields (23) with plain values; changes sets fields by their index.
+	/// </summary>
+	protected static object[] DomainFields(string name, params (int Index, object Value)[] changes)
 	{
 		object[] fields = { name, @"C:\mail\" + name, 0, 0, "", 0, "", 0, 0, 0, "N", "N", "N", 0, 0, 0, 0, 0, 0, 0, 0, 0 };
-		return Added(C.Ask("23", Change(fields, changes)));
+		return Change(fields, changes);
+	}
+
+	protected int AddDomain(string name, params (int Index, object Value)[] changes)
+	{
+		return Added(C.Ask("23", DomainFields(name, changes)));
+	}
+
+	/// <summary>
+	/// Sets a domain (33) to plain values and the changes.
+	/// </summary>
+	protected void SetDomain(int id, string name, params (int Index, object Value)[] changes)
+	{
+		Assert.Equal("Z", C.Ask("33", new object[] { id }.Concat(DomainFields(name, changes)).ToArray()));
 	}
 
 	/// <summary>
@@ -162,7 +175,29 @@ public abstract class ServerTest : IDisposable
 		return Added(C.Ask("24", Change(fields, changes)));
 	}
 
-	private static object[] Change(object[] fields, (int Index, object Value)[] changes)
+	/// <summary>
+	/// A quick command on a link of its own, before login: its reply lines until the link closes.
+	/// </summary>
+	protected List<string> Quick(string code, params object[] fields)
+	{
+		using Client quick = new Client(Server, null);
+		quick.Send(code, fields);
+		List<string> lines = new List<string>();
+		for (string? line; (line = quick.Line()) != null;)
+			lines.Add(line);
+		return lines;
+	}
+
+	/// <summary>
+	/// Sets system settings (32) by their index in the reply to 11.
+	/// </summary>
+	protected void SetSettings(params (int Index, object Value)[] changes)
+	{
+		object[] fields = C.Ask("11")!.Substring(1).Split('|');
+		Assert.Equal("Z", C.Ask("32", Change(fields, changes)));
+	}
+
+	protected static object[] Change(object[] fields, params (int Index, object Value)[] changes)
 	{
 		List<object> list = new List<object>(fields);
 		foreach ((int index, object value) in changes)

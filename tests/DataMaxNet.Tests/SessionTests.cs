@@ -40,10 +40,8 @@ public class SessionTests : ServerTest
 	[Fact]
 	public void RequestsQueuedBehindACommandAreAllAnswered()
 	{
-		// 11 runs on the database; the ping and the quit wait behind it.
-		C.Send("11");
-		C.Send("?ping");
-		C.Send("0Q");
+		// 11 runs on the database; the ping and the quit, sent with it, wait behind it.
+		C.Send("11\r?ping\r0Q");
 		Assert.StartsWith("Y", C.Line());
 		Assert.Equal("ping", C.Line());
 		Assert.Equal("Z", C.Line());
