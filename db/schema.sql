@@ -1,10 +1,12 @@
 -- The back end's database: every table, view and function that the commands' SQL names, in
 -- PostgreSQL's dialect (stubs/dialect.sql is loaded first). The typed getters throw on a null, so
--- every column is NOT NULL with a default: flag is a bit, tiny a tinyint (read with GetByte).
+-- every column is NOT NULL with a default: flag is a bit, tiny a tinyint (0 to 255, read with
+-- GetByte). Text compares without regard to case, as in SQL Server's default collation.
+CREATE COLLATION nocase (provider = icu, locale = 'und-u-ks-level2', deterministic = false);
 CREATE DOMAIN flag AS boolean NOT NULL DEFAULT false;
 CREATE DOMAIN num AS int NOT NULL DEFAULT 0;
-CREATE DOMAIN tiny AS smallint NOT NULL DEFAULT 0;
-CREATE DOMAIN str AS text NOT NULL DEFAULT '';
+CREATE DOMAIN tiny AS smallint NOT NULL DEFAULT 0 CHECK (VALUE BETWEEN 0 AND 255);
+CREATE DOMAIN str AS text COLLATE nocase NOT NULL DEFAULT '';
 
 CREATE TABLE MailMaxSettings (
 	-- UserConnection.EncryptPassword of the initial admin password, admin
@@ -70,10 +72,10 @@ CREATE VIEW ClusterQuery AS SELECT M.ClusterName, C.IP, D.DomainName
 	FROM DomainRecords D JOIN Connections C ON C.DefaultDomainID = D.ID CROSS JOIN MailMaxSettings M;
 CREATE TABLE DNSOverride (IP num PRIMARY KEY);
 
-CREATE TABLE GlobalBlocks (Sequence num, IP1Lo num, IP1Hi num, IP2Lo num, IP2Hi num, IP3Lo num,
+CREATE TABLE GlobalBlocks (Sequence num PRIMARY KEY, IP1Lo num, IP1Hi num, IP2Lo num, IP2Hi num, IP3Lo num,
 	IP3Hi num, IP4Lo num, IP4Hi num, Banned flag, NoOpenRelayCheck flag, AllowRelay flag,
 	LocalOnly flag, KnownIP flag, NoAuth flag, Comment str);
-CREATE TABLE Blocks (IP num, LIKE GlobalBlocks);
+CREATE TABLE Blocks (IP num, LIKE GlobalBlocks, PRIMARY KEY (IP, Sequence));
 CREATE TABLE GlobalDomainBlocks (Ban str PRIMARY KEY);
 CREATE TABLE GlobalUserBlocks (Email str PRIMARY KEY);
 CREATE TABLE DomainBlocks (IP num REFERENCES Connections ON DELETE CASCADE, Ban str, PRIMARY KEY (IP, Ban));

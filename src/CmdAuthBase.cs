@@ -60,7 +60,12 @@ namespace DataMaxNet.Commands
 			reader.Close();
 
 			if (!(bool)DBPool.ExecuteScalar(sql, "SELECT ClearTextPasswords FROM MailMaxSettings") && stored.Length != 0)
+			{
+				// SetPass keeps only the first 16 characters of a password in this form.
 				stored = Decrypt(stored, userName);
+				if (password.Length > 16 && timeStamp.Length == 0)
+					password = password.Substring(0, 16);
+			}
 			if (timeStamp.Length > 0 && stored != null)
 				stored = Convert.ToHexString(MD5.HashData(Encoding.ASCII.GetBytes(timeStamp + stored)));
 			if (stored == null || string.Compare(stored, password, timeStamp.Length > 0) != 0)

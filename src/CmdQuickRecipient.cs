@@ -633,7 +633,7 @@ namespace DataMaxNet.Commands
 
 			bool checkForwards	= reader.GetBoolean( 9 );
 			int userID			= reader.GetInt32( 0 );
-			_domainName			= reader.GetString( 5 );
+			string domainName	= reader.GetString( 5 );
 			_defaultDomain		= reader.GetInt32( 15 );
 			monitorID			= reader.GetInt32( 16 );
 			reader.Close();
@@ -646,7 +646,7 @@ namespace DataMaxNet.Commands
 				anyMonitor = true;
 			}
 
-			if ( FillMonitorAccounts( sql, monitorID, localForward, remoteForward, _domainName, ref alternate ) )
+			if ( FillMonitorAccounts( sql, monitorID, localForward, remoteForward, domainName, ref alternate ) )
 				anyMonitor = true;
 
 			if ( anyMonitor )
@@ -717,7 +717,7 @@ namespace DataMaxNet.Commands
 				_overLimit	= notice > 1;
 
 				if ( notice == 2 )		// percentage
-					_overValue = (diskLimit * 1024 * _overValue) / 100;
+					_overValue = (int)( ( (long)diskLimit * 1024 * _overValue ) / 100 );
 				else if ( notice == 3 ) // bytes
 					_overValue = _overValue * 1024;
 				

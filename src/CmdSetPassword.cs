@@ -19,6 +19,9 @@ namespace DataMaxNet.Commands
 
 		private void Process( SqlConnection sql )
 		{
+			// no field at all is a blank password too
+			if( Fields.Length == 0 )
+				Fields = new string[] { "" };
 			Fields[ 0 ] = Fields[ 0 ].Trim();
 			if( Fields[ 0 ].Length == 0 )
 			{

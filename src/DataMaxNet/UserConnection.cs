@@ -361,10 +361,8 @@ namespace DataMaxNet
         }
 
 		public void TagReply(string s) {
-			if (_useIdentifier) {
-				Queue(_identifier);
-			}
-			Queue(s);
+			// the tag and its line go out in one write, so that a close when flushed keeps the line
+			Queue(_useIdentifier ? _identifier + s : s);
 		}
 
         /// <summary>
@@ -415,6 +413,10 @@ namespace DataMaxNet
         /// Encrypt a password. Always return a base-64 encoded fixed length string.
         /// </summary>
         public static string EncryptPassword(string text) {
+            // only the first 50 characters count, as CmdSetPassword stores them
+            if (text.Length > 50) {
+                text = text.Substring(0, 50);
+            }
             MD5CryptoServiceProvider CSP = new MD5CryptoServiceProvider();
             
             byte[] txt = Encoding.ASCII.GetBytes(text);

@@ -17,6 +17,7 @@ public class BlockTests : ServerTest
 	{
 		Assert.Equal("Z", C.Ask("85"));
 		Assert.Equal("Z", C.Ask("25", Block));
+		Assert.Equal("X06", C.Ask("25", Block));
 		Assert.Equal(new[] { Listed }, C.List("15"));
 		Assert.Equal("Z", C.Ask("85"));
 		Assert.Empty(C.List("15"));
@@ -27,6 +28,7 @@ public class BlockTests : ServerTest
 	{
 		string ip = UniqueIP();
 		Assert.Equal("Z", C.Ask("2i", new object[] { ip }.Concat(Block).ToArray()));
+		Assert.Equal("X06", C.Ask("2i", new object[] { ip }.Concat(Block).ToArray()));
 		Assert.Equal(new[] { Listed }, C.List("1i", ip));
 		Assert.Equal("Z", C.Ask("8i", ip));
 		Assert.Empty(C.List("1i", ip));
@@ -60,13 +62,13 @@ public class BlockTests : ServerTest
 	{
 		string domain = Unique("spam") + ".test", user = Unique("bad") + "@x.test";
 		Assert.Equal("Z", C.Ask("2G", domain));
-		Assert.Equal("X06", C.Ask("2G", domain));
+		Assert.Equal("X06", C.Ask("2G", domain.ToUpper()));
 		Assert.Contains("+" + domain, C.List("1G"));
 		Assert.Equal("Z", C.Ask("4G", domain));
 		Assert.DoesNotContain("+" + domain, C.List("1G"));
 		Assert.Equal("Z", C.Ask("2u", user));
 		Assert.Contains("+" + user, C.List("1u"));
-		Assert.Equal("Z", C.Ask("4u", user));
+		Assert.Equal("Z", C.Ask("4u", user.ToUpper()));
 		Assert.DoesNotContain("+" + user, C.List("1u"));
 	}
 
@@ -76,11 +78,11 @@ public class BlockTests : ServerTest
 		string ip = UniqueIP();
 		Assert.Equal("Z", C.Ask("2I", ip, 0, "mail.test"));
 		Assert.Equal("Z", C.Ask("2D", ip, "spam.test"));
-		Assert.Equal("X06", C.Ask("2D", ip, "spam.test"));
+		Assert.Equal("X06", C.Ask("2D", ip, "SPAM.test"));
 		// Only a listening IP takes blocks.
 		Assert.Equal("X06", C.Ask("2D", UniqueIP(), "spam.test"));
 		Assert.Equal(new[] { "+spam.test" }, C.List("1D", ip));
-		Assert.Equal("Z", C.Ask("4D", ip, "spam.test"));
+		Assert.Equal("Z", C.Ask("4D", ip, "Spam.Test"));
 		Assert.Empty(C.List("1D", ip));
 		Assert.Equal("Z", C.Ask("2U", ip, "bad@x.test"));
 		Assert.Equal("X06", C.Ask("2U", UniqueIP(), "bad@x.test"));
@@ -105,7 +107,7 @@ public class BlockTests : ServerTest
 	{
 		string trap = Unique("trap") + "@x.test";
 		Assert.Equal("Z", C.Ask("27", trap));
-		Assert.Equal("X06", C.Ask("27", trap));
+		Assert.Equal("X06", C.Ask("27", trap.ToUpper()));
 		Assert.Contains("+" + trap, C.List("17"));
 		Assert.Equal("Z", C.Ask("47", trap));
 		Assert.DoesNotContain("+" + trap, C.List("17"));

@@ -23,6 +23,7 @@ public class DeliveryTests : ServerTest
 		string local = $"L1000|{Path(name, "bob")}|N";
 		Assert.Equal(local, C.Ask("mT", "bob", name, 0));
 		Assert.Equal(local, C.Ask("mT", "robert", name, 0));
+		Assert.Equal(local, C.Ask("mT", "BOB", name.ToUpper(), 0));
 		Assert.Equal(local, C.Ask("mT", "bob", "", domain));
 		Assert.Equal("S", C.Ask("mT", "fax", name, 0));
 		Assert.Equal("D", C.Ask("mT", "nobody", name, 0));
@@ -132,11 +133,17 @@ public class DeliveryTests : ServerTest
 		int carol = AddUser(domain, "carol", (17, "Y"), (18, "Carol"), (19, "carol@x.test"), (20, "Away"), (21, "Back soon"));
 		Assert.Equal(new[] { $"+L{bob}|{Path(name, "bob")}|1000|N|0|N|{name}", "Z" }, Quick("0r", "admin", "bob", name, 0, ""));
 		Assert.Equal(new[] { $"+L{bob}|{Path(name, "bob")}|1000|N|0|N|{name}", "Z" }, Quick("0r", "admin", "bob", "", domain, ""));
+		Assert.Equal(new[] { $"+L{bob}|{Path(name, "bob")}|1000|N|0|N|{name}", "Z" }, Quick("0r", "admin", "BOB", name.ToUpper(), 0, ""));
 		Assert.Equal(new[] { "+ACarol|carol@x.test|Away|Back soon", $"+L{carol}|{Path(name, "carol")}|1000|N|0|N|{name}", "Z" },
 			Quick("0r", "admin", "carol", name, 0, ""));
 		Assert.Equal(new[] { "X07" }, Quick("0r", "admin", "nobody", name, 0, ""));
+		// An over-limit notice at 80% of 100000 KB.
+		string big = Unique("big") + ".test";
+		int huge = AddUser(AddDomain(big, (16, 2), (17, 80)), "huge", (5, 100000));
+		Assert.Equal(new[] { $"+L{huge}|{Path(big, "huge")}|100000|Y|81920000|N|{big}", "Z" }, Quick("0r", "admin", "huge", big, 0, ""));
 		Assert.Equal(new[] { "+Q", "Z" }, Quick("0r", "admin", "bob", Unique("none") + ".test", 0, ""));
 		Assert.Equal(new[] { "X02" }, Quick("0r", "wrong", "bob", name, 0, ""));
+		Assert.Equal(new[] { "@abcdefghX02" }, Quick("@abcdefgh0r", "wrong", "bob", name, 0, ""));
 	}
 
 	[Fact]
@@ -149,7 +156,7 @@ public class DeliveryTests : ServerTest
 		AddDomain(etrn, (3, 2), (4, "etrn.example"));
 		int watcher = AddUser(AddDomain(sender), "watcher");
 		SetDomain(int.Parse(C.Ask("73", sender)!.Substring(1)), sender, (21, watcher));
-		foreach (string forward in new[] { "carol@" + name, "nobody@" + name, "x@remote.test", "y@" + etrn })
+		foreach (string forward in new[] { "CAROL@" + name.ToUpper(), "nobody@" + name, "x@remote.test", "y@" + etrn })
 			Assert.Equal("Z", C.Ask("2F", bob, forward));
 
 		// bob discards his own copy; the catch-all takes the unknown local forward; the sender's
@@ -173,10 +180,15 @@ public class DeliveryTests : ServerTest
 		AddDomain(etrn, (3, 2), (4, "etrn.example"));
 		AddDomain(relay, (3, 3), (4, "relay.example"));
 		AddDomain(backup, (3, 4), (19, 7));
+		string monitored = Unique("backup") + ".test", watchers = Unique("dom") + ".test";
+		int watcher = AddUser(AddDomain(watchers), "watcher");
+		AddDomain(monitored, (3, 4), (19, 5), (21, watcher));
 		AddDomain(cluster, (3, 1));
 		Assert.Equal(new[] { "+Eetrn.example", "Z" }, Quick("0r", "admin", "x", etrn, 0, ""));
 		Assert.Equal(new[] { "+Drelay.example", "Z" }, Quick("0r", "admin", "x", relay, 0, ""));
 		Assert.Equal(new[] { $"+B{backup}|7", "Z" }, Quick("0r", "admin", "x", backup, 0, ""));
+		Assert.Equal(new[] { $"+L{watcher}|{Path(watchers, "watcher")}|1000|N|0|N|{watchers}", $"+B{monitored}|5", "Z" },
+			Quick("0r", "admin", "x", monitored, 0, ""));
 		Assert.Equal(new[] { "+C", "Z" }, Quick("0r", "admin", "x", cluster, 0, ""));
 	}
 }

@@ -14,10 +14,12 @@ public class DomainTests : ServerTest
 		string name = Unique("dom") + ".test";
 		int id = AddDomain(name);
 		Assert.Equal("X06", C.Ask("23", DomainFields(name)));
+		Assert.Equal("X06", C.Ask("23", DomainFields(name.ToUpper())));
 		string record = $@"{id}|{name}|C:\mail\{name}|0|0||0||0|0|0|N|N|N|0|0|0|0|0|0||0|0|0||N";
 		Assert.Equal("Y" + record, C.Ask("63", id));
 		Assert.Equal("Z", C.Line());
 		Assert.Equal($"Z{id}", C.Ask("73", name));
+		Assert.Equal($"Z{id}", C.Ask("73", name.ToUpper()));
 		Assert.Contains("+" + record, C.List("13"));
 
 		// The catch-all and monitor users come back as user@domain.

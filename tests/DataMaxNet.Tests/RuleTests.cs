@@ -14,6 +14,8 @@ public class RuleTests : ServerTest
 		Assert.Equal("Z", C.Ask("8$"));
 		Assert.Equal("Z", C.Ask("2$", "Spam", 10, "Y", 5, "X-Spam", 1, "yes", 0, 3, "junk", "r@x.test", "R", "Re", 0));
 		Assert.Equal("Z", C.Ask("2$", "Off", 20, 0, 0));
+		// A test item past a tinyint is refused.
+		Assert.Equal("X05", C.Ask("2$", "Big", 30, "Y", 300, "X-Big", 1, "v", 0, 0));
 		Assert.Equal(new[] { "+Off|20|N|0|0", "+Spam|10|Y|5|X-Spam|1|yes|0|3|junk|r@x.test|R|Re|0" }, C.List("1$").Order());
 		Assert.Equal("X05", C.Ask("2$", "Again", 20, "Y", 0, 0));
 		Assert.Equal("Z", C.Ask("8$"));
@@ -39,6 +41,7 @@ public class RuleTests : ServerTest
 	{
 		int user = AddUser(AddDomain(Unique("dom") + ".test"), "bob");
 		Assert.Equal("Z", C.Ask("2#", user, "Cc", 2, "N", 1, "Cc", 1, "list", 0, 7, "folder", "", "", "", 0));
+		Assert.Equal("X05", C.Ask("2#", user, "Big", 3, "Y", 300, "Cc", 1, "list", 0, 0));
 		Assert.Equal(new[] { "+Cc|2|N|1|Cc|1|list|0|7|folder||||0" }, C.List("1#", user));
 		Assert.Equal("Z", C.Ask("8#", user));
 		Assert.Empty(C.List("1#", user));

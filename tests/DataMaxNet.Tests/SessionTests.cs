@@ -26,6 +26,8 @@ public class SessionTests : ServerTest
 		using Client other = new Client(Server, null);
 		Assert.Equal("X02", other.Ask("00wrong"));
 		Assert.Null(other.Line());
+		// A tagged reply comes whole before the close.
+		Assert.Equal(new[] { "@abcdefghX02" }, Quick("@abcdefgh00wrong"));
 	}
 
 	[Fact]

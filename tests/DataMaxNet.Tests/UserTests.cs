@@ -39,7 +39,7 @@ public class UserTests : ServerTest
 		string name = Unique("dom") + ".test";
 		int domain = AddDomain(name), id = AddUser(domain, "bob");
 		Assert.Equal("Z", C.Ask("2A", id, "robert@" + name));
-		Assert.Equal("X06", C.Ask("2A", id, "robert@" + name));
+		Assert.Equal("X06", C.Ask("2A", id, "ROBERT@" + name));
 		Assert.Equal("X06", C.Ask("2A", id, "bob@" + name));
 		Assert.Equal("X07", C.Ask("2A", id, "rob@" + Unique("none") + ".test"));
 		Assert.Equal("XXXIllegal e-mail address", C.Ask("2A", id, "robert"));
@@ -59,7 +59,7 @@ public class UserTests : ServerTest
 	{
 		int id = AddUser(AddDomain(Unique("dom") + ".test"), "bob");
 		Assert.Equal("Z", C.Ask("2F", id, "bob@elsewhere.test"));
-		Assert.Equal("X06", C.Ask("2F", id, "bob@elsewhere.test"));
+		Assert.Equal("X06", C.Ask("2F", id, "BOB@elsewhere.test"));
 		Assert.Equal(new[] { "+bob@elsewhere.test" }, C.List("1F", id));
 		Assert.Equal("Z", C.Ask("8F", id));
 		Assert.Empty(C.List("1F", id));
@@ -73,6 +73,7 @@ public class UserTests : ServerTest
 		AddUser(domain, "bob");
 		Assert.Equal($"YFirst Last|bob@{name}", C.Ask("vF", "bob", name, 0));
 		Assert.Equal($"YFirst Last|bob@{name}", C.Ask("vF", "bob", "", domain));
+		Assert.Equal($"YFirst Last|BOB@{name}", C.Ask("vF", "BOB", name.ToUpper(), 0));
 		Assert.Equal("U", C.Ask("vF", "nobody", name, 0));
 		Assert.Equal("U", C.Ask("vF", "bob", Unique("none") + ".test", 0));
 	}
@@ -88,6 +89,7 @@ public class UserTests : ServerTest
 		Assert.Equal(new[] { "X06" }, Quick("ca", "admin", "bob@" + name, "carol@" + name));
 		Assert.Equal(new[] { "X03" }, Quick("ca", "admin", "bob@" + name, "nobody@" + name));
 		Assert.Equal(new[] { "X02" }, Quick("ca", "wrong", "bob@" + name, "bob@" + name));
+		Assert.Equal(new[] { "@abcdefghX03" }, Quick("@abcdefghca", "admin", "bob@" + name, "nobody@" + name));
 	}
 
 	[Fact]
@@ -115,6 +117,9 @@ public class UserTests : ServerTest
 		{
 			SetSettings((46, "N"));
 		}
+		// Stored XORed, only a password's first 16 characters count.
+		Assert.Equal("Z", C.Ask("04", id, "s3cret-of-twenty-chr"));
+		Assert.Equal(found, C.Ask("pS", "BOB", name.ToUpper(), 0, "s3cret-of-twenty-chr"));
 		Assert.Equal("X10", C.Ask("pS", "nobody", name, 0, "s3cret"));
 		Assert.Equal("X09", C.Ask("pS", "bob", Unique("none") + ".test", 0, "s3cret"));
 		// A client that a POP or IMAP service reports is kept for POP before send.
