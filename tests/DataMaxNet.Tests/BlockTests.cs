@@ -41,9 +41,9 @@ public class BlockTests : ServerTest
 		Assert.Equal("Z", C.Ask("85"));
 		try
 		{
-			// The last octet of the connecting IP is IP1.
+			// The last octet of the connecting IP is IP1; the global block leaves out the 10.x.x.x of UniqueIP.
 			Assert.Equal("Z", C.Ask("2i", new object[] { local }.Concat(Block).ToArray()));
-			Assert.Equal("Z", C.Ask("25", 1, 5, 5, 0, 255, 0, 255, 0, 255, "N", "Y", "N", "Y", "N", "Y", "global"));
+			Assert.Equal("Z", C.Ask("25", 1, 5, 5, 0, 255, 0, 255, 0, 9, "N", "Y", "N", "Y", "N", "Y", "global"));
 			Assert.Equal("Z", C.Ask("2I", known, 0, "known"));
 			Assert.Equal("ZY|N|Y|N|N|N", C.Ask("VB", 0, "01020304", local));
 			Assert.Equal("ZN|Y|N|Y|N|Y", C.Ask("VB", 0, "01020305", local));
