@@ -33,6 +33,7 @@ namespace DataMaxNet.Commands
 				{
 					FieldBuilder fb = new FieldBuilder('+');
 					fb += Parent.ReportHost.UsersConnected;
+					TagReply(fb);
 					// The connection report is sent to the parent before the Ack.
 					Parent.ReportHost.ReportConnections(Parent);
 					Ack();

@@ -32,7 +32,7 @@ namespace DataMaxNet.Commands
 		}
 
 		/// <summary>
-		/// Ack is sent after the reply on both paths, so even a NotFound is followed by an Ack.
+		/// The Ack follows the Y line only; an unknown ID gets NotFound alone.
 		/// </summary>
 		private void Process(SqlConnection sql)
 		{
@@ -48,6 +48,7 @@ namespace DataMaxNet.Commands
 					builder += reader[i];
 				}
 				TagReply (builder);
+				Ack ();
 			}
 			else
 			{
@@ -55,7 +56,6 @@ namespace DataMaxNet.Commands
 			}
 
 			reader.Close ();
-			Ack ();
 
 			EndCommand ();
 		}

@@ -146,6 +146,7 @@ namespace DataMaxNet.Commands
 			int reliefFromBytes = 0;
 			int dateLastSend = 0;
 			int messagesSent = 0;
+			int bytesSent = 0;
 			int lastIP = 0;
 			int lastConnectionTime = 0;
 			bool userUseInternalVirusScan = false;
@@ -177,9 +178,7 @@ namespace DataMaxNet.Commands
 
 				dateLastSend = reader.GetInt32(6);
 				messagesSent = reader.GetInt32(7);
-				// BytesSent is read but not used, so remainingMessageBytes keeps its starting
-				// value.
-				reader.GetInt32(8);
+				bytesSent = reader.GetInt32(8);
 				lastIP = reader.GetInt32(9);
 				lastConnectionTime = reader.GetInt32(10);
 
@@ -247,14 +246,18 @@ namespace DataMaxNet.Commands
 				int remainingMessages = 2000000000;
 				int remainingMessageBytes = 2000000000;
 
-				// Days since the Unix epoch. The message count is reset only when the last send
-				// was on an earlier day.
+				// Days since the Unix epoch. The message and byte counts are reset only when the
+				// last send was on an earlier day.
 				int today = DataMax.UnixTime()/86400;
 				if (domainMaxSend > 0)
 				{
 					// Example: a limit of 100 with 30 sent today leaves 70; a result below 0
 					// replies 'O'.
 					remainingMessages = domainMaxSend - ((today == dateLastSend) ? messagesSent : 0);
+				}
+				if (domainMaxSendBytes > 0)
+				{
+					remainingMessageBytes = domainMaxSendBytes - ((today == dateLastSend) ? bytesSent : 0);
 				}
 
 				bool requireAuth = true;

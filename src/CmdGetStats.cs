@@ -36,9 +36,9 @@ namespace DataMaxNet.Commands {
 					uint failuresIMAP = 0;
 					uint messages = 0;
 					ulong bytes = 0;
-					// Each slot spans minutesReq * 10 time units back; with minutesReq 6 and now
+					// Each slot spans minutesReq * 60 seconds back; with minutesReq 1 and now
 					// 1000, the first slot holds entries newer than 940.
-					timeSlot -= minutesReq * 10;
+					timeSlot -= minutesReq * 60;
 					// Relies on _Statistics being ordered newest first, so one pass with i groups
 					// every entry into exactly one slot.
 					while (i < _Statistics.Count && ((Usage)_Statistics[i])._timeSegment > timeSlot) {

@@ -45,8 +45,7 @@ namespace DataMaxNet.Commands {
 				for (; i < _rdr.FieldCount; ++i) {
 					fb += _rdr[i];
 				}
-				// Sent with Queue rather than TagReply, unlike the other commands here.
-				Parent.Queue(fb);
+				TagReply(fb);
 			} else {
 				// An unknown ID is answered with Error.NotFound.
 				Nak(Error.NotFound);

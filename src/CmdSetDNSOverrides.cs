@@ -39,7 +39,8 @@ namespace DataMaxNet.Commands
 				catch( Exception )
 				{
 					Nak( "Illegal IP in field " + i );
-					break;
+					EndCommand();
+					return;
 				}
 			}
 

@@ -63,11 +63,16 @@ public class DeliveryTests : ServerTest
 		Assert.Equal("A", C.Ask("mF", "held@" + name, ip, "0A000001"));
 		Assert.Equal("D", C.Ask("mF", "nobody@" + name, ip, "0A000001"));
 
-		// Over the domain's send limit of one message a day.
-		int sue = AddUser(AddDomain(limited, (8, 1)), "sue");
-		Assert.Equal($"L{sue}|1|2000000000|Y|0|N", C.Ask("mF", "sue@" + limited, ip, "0A000001"));
-		C.Send("uL", sue, 2, 100, 50);
+		// The domain's send limits of two messages and 5000 bytes a day.
+		int limits = AddDomain(limited, (8, 2), (9, 5000)), sue = AddUser(limits, "sue"), ben = AddUser(limits, "ben");
+		Assert.Equal($"L{sue}|2|5000|Y|0|N", C.Ask("mF", "sue@" + limited, ip, "0A000001"));
+		C.Send("uL", sue, 1, 1200, 50);
+		C.Send("uL", sue, 1, 1300, 50);
+		Assert.Equal($"L{sue}|0|2500|Y|0|N", C.Ask("mF", "sue@" + limited, ip, "0A000001"));
+		C.Send("uL", sue, 1, 0, 50);
 		Assert.Equal("O", C.Ask("mF", "sue@" + limited, ip, "0A000001"));
+		C.Send("uL", ben, 1, 6000, 50);
+		Assert.Equal("O", C.Ask("mF", "ben@" + limited, ip, "0A000001"));
 	}
 
 	[Fact]

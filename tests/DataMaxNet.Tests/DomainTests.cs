@@ -32,7 +32,6 @@ public class DomainTests : ServerTest
 
 		Assert.Equal("Z", C.Ask("43", id, 0));
 		Assert.Equal("X07", C.Ask("63", id));
-		Assert.Equal("Z", C.Line());
 		Assert.Equal("X07", C.Ask("73", name));
 	}
 

@@ -19,6 +19,7 @@ public class UserTests : ServerTest
 		Assert.Equal("X06", C.Ask("24", domain, "bob", "", "", 0, 0, "N", "N", "N", "N", "N", 0, 0, 0, 0, "N", 0));
 		string record = $"{id}|bob|First|Last|0|1000|N|N|N|N|N|0|0|0|0|00000000|0|0|0|0|N|0|N|||||N";
 		Assert.Equal("Y" + record, C.Ask("64", id));
+		Assert.Equal("@tg000064Y" + record, C.Ask("@tg00006464", id));
 		Assert.Equal("+" + record, C.Ask("74", name, "bob"));
 		Assert.Equal("X07", C.Ask("74", name, "nobody"));
 		Assert.Equal(new[] { "+" + record }, C.List("14", domain));
