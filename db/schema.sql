@@ -48,8 +48,8 @@ CREATE TABLE DomainRecords (
 	OverlimitNotice tiny, Overlimit num, BlankPasswordSetting tiny, BackupPriority num,
 	MessageByteLimit num, MonitorID num, UseInternalScan flag);
 
--- A domain's record with its ID as DomainID, and the catch-all and monitor users as user@domain.
-CREATE VIEW Domains AS SELECT D.*, D.ID AS DomainID,
+-- A domain's record, with the catch-all and monitor users as user@domain.
+CREATE VIEW Domains AS SELECT D.*,
 	(SELECT U.UserName || '@' || C.DomainName FROM Users U JOIN DomainRecords C ON C.ID = U.DomainID
 		WHERE U.ID = D.CatchAll) AS CatchAllAddress,
 	(SELECT U.UserName || '@' || M.DomainName FROM Users U JOIN DomainRecords M ON M.ID = U.DomainID

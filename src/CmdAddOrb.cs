@@ -30,8 +30,15 @@ namespace DataMaxNet.Commands
 		{
 			SqlCommand cmd = new SqlCommand("INSERT INTO OpenRelayList VALUES(@address, 1)", sql);
 			cmd.Parameters.AddWithValue("@address", _address);
-			cmd.ExecuteNonQuery();
-			Ack();
+			try
+			{
+				cmd.ExecuteNonQuery();
+				Ack();
+			}
+			catch (SqlException)
+			{
+				Nak(Error.InternalSystem);
+			}
 			EndCommand();
 		}
 	}

@@ -29,7 +29,7 @@ namespace DataMaxNet.Commands
 				else
 					insert.AddBit("Enable","N");
 				// All inserts are joined into one batch with a trailing space, so the rule row and
-				// its tests and actions go out in one ExecuteNonQuery.
+				// its tests and actions go out in one ExecuteNonQuery, in one transaction.
 				_command="INSERT INTO SystemRule "+insert.Names+" VALUES "+insert.Values+" ";
 				int testItem;
 				while (_fieldIndex<Fields.Length)
@@ -76,14 +76,16 @@ namespace DataMaxNet.Commands
 
 		private void Process(SqlConnection sql)
 		{
-			SqlCommand cmd=new SqlCommand(_command,sql);
+			SqlCommand cmd=new SqlCommand(_command,sql,sql.BeginTransaction());
 			try
 			{
 				cmd.ExecuteNonQuery();
+				cmd.Transaction.Commit();
 				Ack();
 			}
 			catch (SqlException)
 			{
+				cmd.Transaction.Rollback();
 				Nak(Error.InternalSystem);
 			}
 			

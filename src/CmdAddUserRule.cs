@@ -35,7 +35,7 @@ namespace DataMaxNet.Commands
 				else
 					insert.AddBit("Enable","N");
 				// The rule, test and action inserts are joined into one batch and run in a single
-				// ExecuteNonQuery.
+				// ExecuteNonQuery, in one transaction.
 				_command="INSERT INTO UserRule "+insert.Names+" VALUES "+insert.Values+" ";
 				int testItem;
 				while (_fieldIndex<Fields.Length)
@@ -80,14 +80,16 @@ namespace DataMaxNet.Commands
 
 		private void Process(SqlConnection sql)
 		{
-			SqlCommand cmd=new SqlCommand(_command,sql);
+			SqlCommand cmd=new SqlCommand(_command,sql,sql.BeginTransaction());
 			try
 			{
 				cmd.ExecuteNonQuery();
+				cmd.Transaction.Commit();
 				Ack();
 			}
 			catch (SqlException)
 			{
+				cmd.Transaction.Rollback();
 				Nak(Error.InternalSystem);
 			}
 			

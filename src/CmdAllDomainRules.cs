@@ -4,7 +4,7 @@ using System.Data.SqlClient;
 
 //get all the rules (including test sets) associated with a domain from the DomainRule, DomainRuleTest, DomainRuleAction tables.
 //in: AllDomainRules + DomainID
-//out: Ack/Nak + Sequence + Name + Enable + TestItem + HeaderName + TestType + TestValue {test 0 or *} + 0 + ActionType + ActionData + ReplyAddress + ReplyName + ReplySubject {action 0 or *} + 0
+//out: Ack/Nak + Name + Sequence + Enable + TestItem + HeaderName + TestType + TestValue {test 0 or *} + 0 + ActionType + ActionData + ReplyAddress + ReplyName + ReplySubject {action 0 or *} + 0
 namespace DataMaxNet.Commands
 {
 	internal class CmdAllDomainRules : NormalCommand

@@ -121,20 +121,23 @@ namespace DataMaxNet.Commands
 		/// </summary>
 		private void Count(bool ok)
 		{
-			Usage stats = CurrentStats;
-			if (Parent.SVCType == ServiceType.POPMax)
+			lock (_Statistics)
 			{
-				if (ok)
-					stats._POPConnect++;
-				else
-					stats._POPFailures++;
-			}
-			else if (Parent.SVCType == ServiceType.IMAPMax)
-			{
-				if (ok)
-					stats._IMAPConnect++;
-				else
-					stats._IMAPFailures++;
+				Usage stats = CurrentStats;
+				if (Parent.SVCType == ServiceType.POPMax)
+				{
+					if (ok)
+						stats._POPConnect++;
+					else
+						stats._POPFailures++;
+				}
+				else if (Parent.SVCType == ServiceType.IMAPMax)
+				{
+					if (ok)
+						stats._IMAPConnect++;
+					else
+						stats._IMAPFailures++;
+				}
 			}
 		}
 	}

@@ -38,7 +38,7 @@ namespace DataMaxNet.Commands
 		{
 			SqlDataReader reader = new SqlCommand(
 				"SELECT ID, DomainName, Dir, AccountLimit, DomainType, DeliveryAddress, SmartHosting, SmartHostAddress, DefaultDiskLimit, SendLimitMessages, SendLimitBytes, DisableSMTPFlag, DisablePop3Flag, DisableImap4Flag, HousekeepingType, HousekeepingThresh, CatchAll, OverlimitNotice, Overlimit, BlankPasswordSetting, CatchAllAddress, BackupPriority, MessageByteLimit, MonitorID, MonitorAddress, UseInternalScan "
-				+ "FROM Domains where DomainID=" + _domainID.ToString (), sql)
+				+ "FROM Domains where ID=" + _domainID.ToString (), sql)
 				.ExecuteReader(CommandBehavior.SingleRow);
 			if (reader.Read ())
 			{

@@ -28,7 +28,7 @@ namespace DataMaxNet.Commands {
 			int timeSlot = DataMax.UnixTime();
 			int i = 0;
 			lock (_Statistics) {
-				while(i < _Statistics.Count && xfers < count) {
+				while(i < _Statistics.Count && xfers < offset + count) {
 					uint connectsSMTP = 0;
 					uint connectsPOP = 0;
 					uint connectsIMAP = 0;
@@ -68,7 +68,8 @@ namespace DataMaxNet.Commands {
 				}
 			}
 			// Rows that could not be filled from statistics are sent as zeros so the client always
-			// gets count rows.
+			// gets count rows; xfers becomes the number of rows sent.
+			xfers = Math.Max(xfers - offset, 0);
 			while (xfers++ < count) {
 				FieldBuilder fb = new FieldBuilder('+');
 				for (int j = 0; j < 7; ++j) {

@@ -194,10 +194,10 @@ namespace DataMaxNet.Commands
 				if ( reader.GetBoolean( 10 ) )
 				{
 					FieldBuilder ar = new FieldBuilder( '+' );
-					ar += "A" + reader.GetString( 11 );
-					ar += reader.GetString( 12 );
-					ar += reader.GetString( 13 );
-					ar += reader.GetString( 14 );
+					ar += "A" + SafeString( reader, 11 );
+					ar += SafeString( reader, 12 );
+					ar += SafeString( reader, 13 );
+					ar += SafeString( reader, 14 );
 					TagReply( ar );
 				}
 
@@ -455,11 +455,11 @@ namespace DataMaxNet.Commands
 					// not one of our users
 					reader.Close();
 	
-					addr.ToLower();
+					string lower = addr.ToLower();
 					bool found = false;
 					foreach( string check in remote )
 					{
-						if ( check == addr )
+						if ( check == lower )
 						{
 							found = true;
 							break;
@@ -467,7 +467,7 @@ namespace DataMaxNet.Commands
 					}
 
 					if ( !found )
-						remote.Add( addr );
+						remote.Add( lower );
 				}
 			}
 

@@ -19,7 +19,9 @@ namespace DataMaxNet.Commands
 
 		private void Process( SqlConnection sql )
 		{
-			SqlCommand exec = new SqlCommand("DELETE FROM DNSOverride", sql);
+			// A bad IP leaves the old list, so the work is one transaction.
+			SqlTransaction tran = sql.BeginTransaction();
+			SqlCommand exec = new SqlCommand("DELETE FROM DNSOverride", sql, tran);
 			exec.ExecuteNonQuery();
 
 			for( int i = 0; i < Fields.Length; i++ )
@@ -28,7 +30,7 @@ namespace DataMaxNet.Commands
 				{
 					int newIP = GetIP( i );
 
-					exec = new SqlCommand("INSERT INTO DNSOverride VALUES(" + newIP + ")", sql);
+					exec = new SqlCommand("INSERT INTO DNSOverride VALUES(" + newIP + ")", sql, tran);
 					try
 					{
 						exec.ExecuteNonQuery();
@@ -38,12 +40,14 @@ namespace DataMaxNet.Commands
 				}
 				catch( Exception )
 				{
+					tran.Rollback();
 					Nak( "Illegal IP in field " + i );
 					EndCommand();
 					return;
 				}
 			}
 
+			tran.Commit();
 			Ack();
 			EndCommand();
 		}

@@ -49,6 +49,7 @@ namespace DataMaxNet.Commands
 				Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(
 					@"SOFTWARE\Fenvalio Software\DataMax5", true );
 				key.SetValue( "DBFlags", encryptedString );
+				key.Close();
 			}
 			catch( Exception )
 			{

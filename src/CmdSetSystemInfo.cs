@@ -100,7 +100,11 @@ namespace DataMaxNet.Commands {
 				sqlCommand = new SqlCommand(s, sql);
 
 				sqlCommand.ExecuteNonQuery();
-			} catch (SqlException) { }
+			} catch (SqlException) {
+				Nak(Error.InternalSystem);
+				EndCommand();
+				return;
+			}
 
 			DataMax.ConnectionList tmp = DataMax.GetServiceConnections();
 			FieldBuilder fb = null;

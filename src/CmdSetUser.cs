@@ -79,7 +79,11 @@ namespace DataMaxNet.Commands {
 
 				cmd = new SqlCommand("UPDATE Users SET " + _update + " WHERE ID=" + _userID.ToString(), sql);
 				cmd.ExecuteNonQuery();
-			} catch (SqlException) { }
+			} catch (SqlException) {
+				Nak(Error.InternalSystem);
+				EndCommand();
+				return;
+			}
 
 			if (forceScanOFF) {
 				Warn();

@@ -55,8 +55,10 @@ namespace DataMaxNet.Commands {
 			} else
 				rdr.Close();
 
-			CurrentStats._SMTPMessages++;
-			CurrentStats._SMTPBytes += (ulong)_thisMessage;
+			lock (_Statistics) {
+				CurrentStats._SMTPMessages++;
+				CurrentStats._SMTPBytes += (ulong)_thisMessage;
+			}
 
 			EndCommand();
 		}

@@ -38,7 +38,8 @@ namespace DataMaxNet.Commands {
 			q2 = ip & 255; ip >>= 8;
 			q3 = ip & 255; ip >>= 8;
 			q4 = ip & 255;
-			CurrentStats._SMTPConnect++;
+			lock (_Statistics)
+				CurrentStats._SMTPConnect++;
 
 			SqlDataReader addr = DBPool.ExecuteSingle(sql, "SELECT Banned, NoOpenRelayCheck, AllowRelay, LocalOnly, KnownIP, NoAuth "
 				+ "FROM Blocks WHERE IP={0} AND IP1Lo<={1} AND IP1Hi>={1} AND IP2Lo<={2} AND IP2Hi>={2} AND IP3Lo<={3} AND IP3Hi>={3} AND IP4Lo<={4} AND IP4Hi>={4}",

@@ -4,6 +4,7 @@
 // (outside quoted text): [Name] becomes Name, EXECUTE Name a, b calls the function Name(a, b),
 // statements that follow each other with no separator are split with ';', and @@IDENTITY is the ID
 // just generated, as a decimal. Values come back as SQL Server's: a bigint (COUNT(*)) as an int.
+// In a transaction, a statement that fails is undone alone and the transaction goes on, as there.
 using System.Collections.Generic;
 using System.Data;
 using System.Text;
@@ -25,9 +26,29 @@ namespace System.Data.SqlClient
 			Npgsql.Open();
 		}
 
+		public SqlTransaction BeginTransaction()
+		{
+			return new SqlTransaction { Npgsql = Npgsql.BeginTransaction() };
+		}
+
 		public void Dispose()
 		{
 			Npgsql.Dispose();
+		}
+	}
+
+	public class SqlTransaction
+	{
+		internal NpgsqlTransaction Npgsql;
+
+		public void Commit()
+		{
+			Npgsql.Commit();
+		}
+
+		public void Rollback()
+		{
+			Npgsql.Rollback();
 		}
 	}
 
@@ -63,11 +84,17 @@ namespace System.Data.SqlClient
 		private SqlConnection _connection;
 		public string CommandText;
 		public SqlParameterCollection Parameters = new SqlParameterCollection();
+		public SqlTransaction Transaction;
 
 		public SqlCommand(string text, SqlConnection connection)
 		{
 			CommandText = text;
 			_connection = connection;
+		}
+
+		public SqlCommand(string text, SqlConnection connection, SqlTransaction transaction) : this(text, connection)
+		{
+			Transaction = transaction;
 		}
 
 		public SqlDataReader ExecuteReader(CommandBehavior behavior = CommandBehavior.Default)
@@ -92,10 +119,12 @@ namespace System.Data.SqlClient
 			string text = Rewrite(CommandText, out execute);
 			NpgsqlConnection connection = _connection.Npgsql;
 			// A procedure's cursors live only as long as its transaction.
-			using NpgsqlTransaction transaction = execute ? connection.BeginTransaction() : null;
+			using NpgsqlTransaction own = execute && Transaction == null ? connection.BeginTransaction() : null;
+			NpgsqlTransaction transaction = Transaction?.Npgsql ?? own;
 			SqlDataReader result = new SqlDataReader();
 			try
 			{
+				Transaction?.Npgsql.Save("statement");
 				using (NpgsqlCommand command = new NpgsqlCommand(text, connection, transaction))
 				{
 					foreach (KeyValuePair<string, object> p in Parameters.Values)
@@ -112,10 +141,11 @@ namespace System.Data.SqlClient
 						using (NpgsqlCommand fetch = new NpgsqlCommand("FETCH ALL IN \"" + cursor[0] + "\"", connection, transaction))
 							Read(fetch, result);
 				}
-				transaction?.Commit();
+				own?.Commit();
 			}
 			catch (PostgresException x)
 			{
+				Transaction?.Npgsql.Rollback("statement");
 				throw new SqlException(x);
 			}
 			return result;

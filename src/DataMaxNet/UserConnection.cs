@@ -680,8 +680,8 @@ namespace DataMaxNet
 			lock (_port) {
 				if (_port.Connected) {
 					_port.Shutdown(SocketShutdown.Both);
-					_port.Close();
 				}
+				_port.Close();
 				if (_needCleanup) {
 					_needCleanup = false;
 					Cleanup();

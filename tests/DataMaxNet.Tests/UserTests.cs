@@ -28,6 +28,10 @@ public class UserTests : ServerTest
 			"Y", "Rob", "rob@x.test", "Away", "Back soon"));
 		Assert.Equal($"Y{id}|robert|Rob||2|50|N|Y|N|N|Y|3|4|0|0|00000000|0|0|0|0|N|9|Y|Rob|rob@x.test|Away|Back soon|N",
 			C.Ask("64", id));
+		// A name that another user of the domain holds is refused.
+		int other = AddUser(domain, "bob");
+		Assert.Equal("X05", C.Ask("34", other, "robert", "", "", 0, 0, "N", "N", "N", "N", "N", 0, 0, 0, 0, "N", 0));
+		Assert.Equal("Z", C.Ask("44", other, 0));
 
 		Assert.Equal("Z", C.Ask("44", id, 0));
 		Assert.Equal("X07", C.Ask("64", id));
