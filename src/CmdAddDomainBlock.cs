@@ -40,7 +40,7 @@ namespace DataMaxNet.Commands
 			}
 			catch(SqlException se)
 			{
-				if(se.Number == 2601 || se.Number == 547)
+				if(se.Number == (int)SqlError.DuplicateKeyRow || se.Number == (int)SqlError.ForeignKeyConflict)
 				{
 					Nak(Error.Integrity);
 				}

@@ -39,7 +39,7 @@ namespace DataMaxNet.Commands
 			}
 			catch(SqlException se)
 			{
-				if(se.Number == 2601)
+				if(se.Number == (int)SqlError.DuplicateKeyRow)
 				{
 					Nak(Error.Integrity);
 				}

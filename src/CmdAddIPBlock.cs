@@ -55,7 +55,7 @@ namespace DataMaxNet.Commands
 			}
 			catch(SqlException se)
 			{
-				if(se.Number == 2601)
+				if(se.Number == (int)SqlError.DuplicateKeyRow)
 				{
 					Nak(Error.Integrity);
 				}

@@ -44,9 +44,9 @@ namespace DataMaxNet.Commands
 			}
 			catch (SqlException e)
 			{
-				// SQL Server error 2601 is a duplicate key on a unique index, so an address
-				// already trapped is reported as an integrity error.
-				if (e.Number==2601)
+				// A duplicate key on a unique index is an address already trapped, reported as
+				// an integrity error.
+				if (e.Number==(int)SqlError.DuplicateKeyRow)
 					Nak(Error.Integrity);
 				else
 					Nak(Error.InternalSystem);

@@ -119,7 +119,7 @@ namespace DataMaxNet.Commands
 				}
 				catch (SqlException sqlE)
 				{
-					if (sqlE.Number==2601) //UNIQUE constraint error
+					if (sqlE.Number==(int)SqlError.DuplicateKeyRow) //UNIQUE constraint error
 						Nak(Error.Integrity);
 					else
 						Nak(Error.InternalSystem);

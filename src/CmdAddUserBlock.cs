@@ -44,9 +44,9 @@ namespace DataMaxNet.Commands
 			}
 			catch (SqlException e)
 			{
-				// Error 547 is a foreign key violation, and 2601 a duplicate on a unique index;
-				// both are reported as integrity errors.
-				if (e.Number==2601 || e.Number==547) //unique, or foriegn key constraint
+				// A duplicate on a unique index and a foreign key conflict are both reported as
+				// integrity errors.
+				if (e.Number==(int)SqlError.DuplicateKeyRow || e.Number==(int)SqlError.ForeignKeyConflict) //unique, or foriegn key constraint
 					Nak(Error.Integrity);
 				else
 					Nak(Error.InternalSystem);

@@ -131,7 +131,7 @@ namespace DataMaxNet.Commands
 			}
 			catch( System.Data.SqlClient.SqlException ex )
 			{
-				if( ex.Number == 2601 )
+				if( ex.Number == (int)SqlError.DuplicateKeyRow )
 				{
 					Nak( Error.Integrity );
 				}

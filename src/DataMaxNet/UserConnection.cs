@@ -704,7 +704,7 @@ namespace DataMaxNet
 							try {
 								_port.BeginSend(data, 0, data.Length, 0, _AsyncSendCallback, this);
 							} catch (SocketException e) {
-								if (e.ErrorCode != 10058) {
+								if (e.ErrorCode != (int)SocketError.Shutdown) {
 									throw e;
 								}
 							}
