@@ -85,7 +85,7 @@ namespace DataMaxNet.Commands
 				_insert.AddBit("UseInternalScan", (_useInternalScan ? "Y" : "N"));
 				int domainID = (int)((decimal)DBPool.ExecuteScalar(sql, "INSERT INTO Domains " + _insert.Names + " VALUES " + _insert.Values + " SELECT @@IDENTITY"));
 				if(_smartHostAddress.Length > 0)
-					StupidCheck(sql, _smartHostAddress, domainID);
+					ClearSmartHostIfLocal(sql, _smartHostAddress, domainID);
 				if(exceedsVirusScanLimit)
 					Warn(domainID);
 				else

@@ -33,16 +33,16 @@ namespace DataMaxNet.Commands
 					ib.AddBit("Enable", "N");
 				}
 				_command = "INSERT INTO DomainRule " + ib.Names + " VALUES " + ib.Values + " ";
-				int test;
+				int testItem;
 				while(index < Fields.Length)
 				{
-					test = int.Parse(Fields[index++]);
-					if(test == 0)
+					testItem = int.Parse(Fields[index++]);
+					if(testItem == 0)
 						break;
 					ib = new InsertBuilder();
 					ib.AddInt("DomainID", domainID);
 					ib.AddInt("Sequence", seq);
-					ib.AddInt("TestItem", test);
+					ib.AddInt("TestItem", testItem);
 					ib.AddString("HeaderName", Fields[index++]);
 					ib.AddInt("TestType", Fields[index++]);
 					ib.AddString("TestValue", Fields[index++]);

@@ -23,18 +23,18 @@ namespace DataMaxNet.Commands
 				insert.AddString("Name",Fields[0]);
 				int seq=int.Parse(Fields[1]);
 				insert.AddInt("Sequence",Fields[1]);
-				int _fieldIndex=2;
+				int fieldIndex=2;
 				if (Fields[2][0]=='Y' || Fields[2][0]=='N')
-					insert.AddBit("Enable",Fields[_fieldIndex++]);
+					insert.AddBit("Enable",Fields[fieldIndex++]);
 				else
 					insert.AddBit("Enable","N");
 				// All inserts are joined into one batch with a trailing space, so the rule row and
 				// its tests and actions go out in one ExecuteNonQuery, in one transaction.
 				_command="INSERT INTO SystemRule "+insert.Names+" VALUES "+insert.Values+" ";
 				int testItem;
-				while (_fieldIndex<Fields.Length)
+				while (fieldIndex<Fields.Length)
 				{
-					testItem=int.Parse(Fields[_fieldIndex++]);
+					testItem=int.Parse(Fields[fieldIndex++]);
 					// A test item of 0 ends the test list; if the fields run out first, the action
 					// loop reads nothing.
 					if (testItem==0) break;
@@ -43,25 +43,25 @@ namespace DataMaxNet.Commands
 					// system rules with the same sequence would share them.
 					insert.AddInt("Sequence",seq);
 					insert.AddInt("TestItem",testItem);
-					insert.AddString("HeaderName",Fields[_fieldIndex++]);
-					insert.AddInt("TestType",Fields[_fieldIndex++]);
-					insert.AddString("TestValue",Fields[_fieldIndex++]);
+					insert.AddString("HeaderName",Fields[fieldIndex++]);
+					insert.AddInt("TestType",Fields[fieldIndex++]);
+					insert.AddString("TestValue",Fields[fieldIndex++]);
 					_command+="INSERT INTO SystemRuleTest "+insert.Names+" VALUES "+insert.Values+" ";
 				}
 				int actionType;
-				while (_fieldIndex<Fields.Length)
+				while (fieldIndex<Fields.Length)
 				{
-					actionType=int.Parse(Fields[_fieldIndex++]);
+					actionType=int.Parse(Fields[fieldIndex++]);
 					// An action type of 0 ends the action list; every action takes exactly five
 					// fields, so a short list throws IndexOutOfRange and is Naked in Execute.
 					if (actionType==0) break;
 					insert=new InsertBuilder();
 					insert.AddInt("Sequence",seq);
 					insert.AddInt("ActionType",actionType);
-					insert.AddString("ActionData",Fields[_fieldIndex++]);
-					insert.AddString("ReplyAddress",Fields[_fieldIndex++]);
-					insert.AddString("ReplyName",Fields[_fieldIndex++]);
-					insert.AddString("ReplySubject",Fields[_fieldIndex++]);
+					insert.AddString("ActionData",Fields[fieldIndex++]);
+					insert.AddString("ReplyAddress",Fields[fieldIndex++]);
+					insert.AddString("ReplyName",Fields[fieldIndex++]);
+					insert.AddString("ReplySubject",Fields[fieldIndex++]);
 					_command+="INSERT INTO SystemRuleAction "+insert.Names+" VALUES "+insert.Values+" ";
 				}
 

@@ -80,8 +80,8 @@ namespace DataMaxNet.Commands
 		{
 			// A user name already in use as an alias in the same domain is rejected before the
 			// insert.
-			long test=(int)DBPool.ExecuteScalar(sql,"SELECT COUNT(*) FROM UserAlias WHERE Alias={0} AND DomainID={1}",_userName,_domainID);
-			if (test==0)
+			long aliasCount=(int)DBPool.ExecuteScalar(sql,"SELECT COUNT(*) FROM UserAlias WHERE Alias={0} AND DomainID={1}",_userName,_domainID);
+			if (aliasCount==0)
 			{
 				try
 				{

@@ -27,45 +27,45 @@ namespace DataMaxNet.Commands
 				insert.AddString("Name",Fields[1]);
 				int seq=int.Parse(Fields[2]);
 				insert.AddInt("Sequence",seq);
-				int _fieldIndex=3;
+				int fieldIndex=3;
 				// A fourth field starting with Y or N is the enable flag; otherwise the rule is
 				// disabled and that field is read as the first test item.
 				if (Fields[3][0]=='Y' || Fields[3][0]=='N')
-					insert.AddBit("Enable",Fields[_fieldIndex++]);
+					insert.AddBit("Enable",Fields[fieldIndex++]);
 				else
 					insert.AddBit("Enable","N");
 				// The rule, test and action inserts are joined into one batch and run in a single
 				// ExecuteNonQuery, in one transaction.
 				_command="INSERT INTO UserRule "+insert.Names+" VALUES "+insert.Values+" ";
 				int testItem;
-				while (_fieldIndex<Fields.Length)
+				while (fieldIndex<Fields.Length)
 				{
-					testItem=int.Parse(Fields[_fieldIndex++]);
+					testItem=int.Parse(Fields[fieldIndex++]);
 					// A test item of 0 ends the test list; each test takes four fields.
 					if (testItem==0) break;
 					insert=new InsertBuilder();
 					insert.AddInt("UserID",userid);
 					insert.AddInt("Sequence",seq);
 					insert.AddInt("TestItem",testItem);
-					insert.AddString("Header",Fields[_fieldIndex++]);
-					insert.AddInt("TestType",Fields[_fieldIndex++]);
-					insert.AddString("TestValue",Fields[_fieldIndex++]);
+					insert.AddString("Header",Fields[fieldIndex++]);
+					insert.AddInt("TestType",Fields[fieldIndex++]);
+					insert.AddString("TestValue",Fields[fieldIndex++]);
 					_command+="INSERT INTO UserRuleTest "+insert.Names+" VALUES "+insert.Values+" ";
 				}
 				int actionType;
-				while (_fieldIndex<Fields.Length)
+				while (fieldIndex<Fields.Length)
 				{
-					actionType=int.Parse(Fields[_fieldIndex++]);
+					actionType=int.Parse(Fields[fieldIndex++]);
 					// An action type of 0 ends the action list; each action takes five fields.
 					if (actionType==0) break;
 					insert=new InsertBuilder();
 					insert.AddInt("UserID",userid);
 					insert.AddInt("Sequence",seq);
 					insert.AddInt("ActionType",actionType);
-					insert.AddString("ActionData",Fields[_fieldIndex++]);
-					insert.AddString("ReplyAddress",Fields[_fieldIndex++]);
-					insert.AddString("ReplyName",Fields[_fieldIndex++]);
-					insert.AddString("ReplySubject",Fields[_fieldIndex++]);
+					insert.AddString("ActionData",Fields[fieldIndex++]);
+					insert.AddString("ReplyAddress",Fields[fieldIndex++]);
+					insert.AddString("ReplyName",Fields[fieldIndex++]);
+					insert.AddString("ReplySubject",Fields[fieldIndex++]);
 					_command+="INSERT INTO UserRuleAction "+insert.Names+" VALUES "+insert.Values+" ";
 				}
 

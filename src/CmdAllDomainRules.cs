@@ -9,13 +9,13 @@ namespace DataMaxNet.Commands
 {
 	internal class CmdAllDomainRules : NormalCommand
 	{
-		private class Rules
+		private class Rule
 		{
 			public int Sequence;
 			public string Name;
 			public bool Enable;
 
-			public Rules(int seq,string name, bool en)
+			public Rule(int seq,string name, bool en)
 			{
 				Name=name;
 				Sequence=seq;
@@ -53,12 +53,12 @@ namespace DataMaxNet.Commands
 			ArrayList rules=new ArrayList();
 			while (rdr.Read())
 			{
-				rules.Add(new Rules(rdr.GetInt32(0),rdr.GetString(1),rdr.GetBoolean(2)));
+				rules.Add(new Rule(rdr.GetInt32(0),rdr.GetString(1),rdr.GetBoolean(2)));
 			}
 			rdr.Close();
 
 			FieldBuilder fields;
-			foreach (Rules rule in rules)
+			foreach (Rule rule in rules)
 			{
 				fields=new FieldBuilder('+');
 				fields+=rule.Name;

@@ -39,11 +39,11 @@ namespace DataMaxNet.Commands
 			ArrayList al = new ArrayList();
 			while(reader.Read())
 			{
-				al.Add(new Rules(reader.GetInt32(0), reader.GetString(1), reader.GetBoolean(2)));
+				al.Add(new Rule(reader.GetInt32(0), reader.GetString(1), reader.GetBoolean(2)));
 			} 
 			reader.Close();
 
-			foreach(Rules R in al)
+			foreach(Rule R in al)
 			{
 				FieldBuilder fb = new FieldBuilder('+');
 				fb += R.Name;
@@ -87,13 +87,13 @@ namespace DataMaxNet.Commands
 			EndCommand();
 		}
 
-		class Rules
+		class Rule
 		{
 			public int Sequence;
 			public string Name;
 			public bool Enable;
 
-			public Rules(int seq, string name, bool en)
+			public Rule(int seq, string name, bool en)
 			{
 				Name = name;
 				Sequence = seq;

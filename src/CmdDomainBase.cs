@@ -4,7 +4,7 @@ namespace DataMaxNet.Commands
 {
 	internal abstract class CmdDomainBase : NormalCommand
 	{
-		protected static void StupidCheck(SqlConnection sql, string smartHostAddress, int domainID)
+		protected static void ClearSmartHostIfLocal(SqlConnection sql, string smartHostAddress, int domainID)
 		{
 			bool isDomain = false;
 			SqlDataReader r = DBPool.ExecuteSingle(sql, "SELECT DomainID from DomainAlias WHERE AliasName={0}", smartHostAddress);

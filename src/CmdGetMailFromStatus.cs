@@ -139,8 +139,8 @@ namespace DataMaxNet.Commands
 			bool domainDisableSMTP = reader.GetBoolean(8);
 			reader.Close();
 
-			int forceUserID = 0;
-			int forceUserType = 0;
+			int userID = 0;
+			int userType = 0;
 			int messageByteLimit = 0;
 			int reliefFromMessages = 0;
 			int reliefFromBytes = 0;
@@ -160,8 +160,8 @@ namespace DataMaxNet.Commands
 					+ "WHERE Users.ID=dbo.FindUserID( {0}, {1} )", domainID, parts[0]);
 			if (reader.Read())
 			{
-				forceUserID = reader.GetInt32(0);
-				forceUserType = reader.GetByte(1);
+				userID = reader.GetInt32(0);
+				userType = reader.GetByte(1);
 
 				messageByteLimit = reader.GetInt32(2);
 				// With OverrideSendLimit set, the user's own send limits replace the domain's.
@@ -233,9 +233,9 @@ namespace DataMaxNet.Commands
 			}
 
 			// A sender who is not a user of the domain gets 'D'; a user of type 1 gets 'A'.
-			if (forceUserID != 0)
+			if (userID != 0)
 			{
-				if (forceUserType == 1)
+				if (userType == 1)
 				{
 					TagReply("A\r\n");
 					EndCommand();
@@ -304,7 +304,7 @@ namespace DataMaxNet.Commands
 					else
 					{
 						FieldBuilder builder = new FieldBuilder('L');
-						builder += forceUserID;
+						builder += userID;
 						builder += remainingMessages;
 						builder += remainingMessageBytes;
 						builder += requireAuth;

@@ -92,19 +92,19 @@ namespace DataMaxNet.Commands
 				}
 				else if (domainType == DT_RELAYTOHOST)
 				{
-					FieldBuilder etrnBuilder = new FieldBuilder ('F');
-					etrnBuilder += (reader.GetBoolean (5) && DataMax.NumDomainVirus != 0 && DataMax.UseInternalScan);
-					TagReply (etrnBuilder);
+					FieldBuilder relayBuilder = new FieldBuilder ('F');
+					relayBuilder += (reader.GetBoolean (5) && DataMax.NumDomainVirus != 0 && DataMax.UseInternalScan);
+					TagReply (relayBuilder);
 				}
 				else
 				{
-					FieldBuilder etrnBuilder = new FieldBuilder ('L');
-					etrnBuilder += 0;
-					etrnBuilder += "";
-					etrnBuilder += "";
-					etrnBuilder += false;
+					FieldBuilder backupBuilder = new FieldBuilder ('L');
+					backupBuilder += 0;
+					backupBuilder += "";
+					backupBuilder += "";
+					backupBuilder += false;
 
-					TagReply (etrnBuilder);
+					TagReply (backupBuilder);
 				}
 				reader.Close ();
 				EndCommand ();

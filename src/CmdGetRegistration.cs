@@ -40,8 +40,8 @@ namespace DataMaxNet.Commands
 			reader.Close ();
 
 			// The version comes from the executing assembly's file.
-			string version = Assembly.GetExecutingAssembly ().Location;
-			FileVersionInfo info = FileVersionInfo.GetVersionInfo (version);
+			string path = Assembly.GetExecutingAssembly ().Location;
+			FileVersionInfo info = FileVersionInfo.GetVersionInfo (path);
 			string fileVersion = info.FileVersion;
 
 			if (ok)

@@ -26,31 +26,31 @@ namespace DataMaxNet.Commands {
 		private void Process(SqlConnection sql) {
 			// Column order is the reply field order; LastIP must stay at ordinal 15, which gets IP
 			// formatting below.
-			SqlCommand _cmd = new SqlCommand("SELECT ID, UserName, FirstName, LastName, Type, DiskLimit, RemoteAdminFlag,"
+			SqlCommand cmd = new SqlCommand("SELECT ID, UserName, FirstName, LastName, Type, DiskLimit, RemoteAdminFlag,"
 				+ "DiscardMailFlag, ForwardMailFlag, OverrideAuthFlag, OverrideSendLimit,"
 				+ "SendLimitMessages, SendLimitBytes, HousekeepingType, HousekeepingThresh,"
 				+ "LastIP, LastConnectTime, LastSend, MessagesSent, BytesSent, SystemAdmin,"
 				+ "MessageByteLimit, EnableAutoRespond, RespondName, RespondAddress,"
 				+ "RespondSubject, RespondBody, UseInternalScan from Users where ID=" + _userID.ToString(), sql);
-			SqlDataReader _rdr =_cmd.ExecuteReader(System.Data.CommandBehavior.SingleRow);
-			if (_rdr.Read()) {
+			SqlDataReader rdr =cmd.ExecuteReader(System.Data.CommandBehavior.SingleRow);
+			if (rdr.Read()) {
 				FieldBuilder fb = new FieldBuilder('Y');
 				int i = 0;
 				// Ordinals 0 to 14 are copied as read; ordinal 15 goes through AddIP, then the
 				// rest follow to FieldCount.
 				for (; i < 15; ++i) {
-					fb += _rdr[i];
+					fb += rdr[i];
 				}
-				fb.AddIP(_rdr[i++]);
-				for (; i < _rdr.FieldCount; ++i) {
-					fb += _rdr[i];
+				fb.AddIP(rdr[i++]);
+				for (; i < rdr.FieldCount; ++i) {
+					fb += rdr[i];
 				}
 				TagReply(fb);
 			} else {
 				// An unknown ID is answered with Error.NotFound.
 				Nak(Error.NotFound);
 			}
-			_rdr.Close();
+			rdr.Close();
 			EndCommand();
 		}
 	}

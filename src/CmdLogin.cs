@@ -18,10 +18,10 @@ namespace DataMaxNet.Commands {
 		}
 
 		private void Process(System.Data.SqlClient.SqlConnection sql) {
-			System.Data.SqlClient.SqlDataReader _rdr =
+			System.Data.SqlClient.SqlDataReader rdr =
 				DBPool.ExecuteSingle(sql, "SELECT [Password] FROM MailMaxSettings");
-			if (_rdr.Read()) {
-				string password = _rdr.GetString(0);
+			if (rdr.Read()) {
+				string password = rdr.GetString(0);
 				string password2 = UserConnection.EncryptPassword(Fields[0]);
 				// The stored value is compared with the encrypted form of the supplied password,
 				// never the plain text.
@@ -36,7 +36,7 @@ namespace DataMaxNet.Commands {
 			} else {
 				Nak(Error.InternalSystem);
 			}
-			_rdr.Close();
+			rdr.Close();
 			EndCommand();
 		}
 	}

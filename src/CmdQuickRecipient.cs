@@ -243,19 +243,19 @@ namespace DataMaxNet.Commands
 						TagReply( "+F" + address + "\r\n" );
 				}
 
-				foreach( LocalForward newPiece in localForward )
+				foreach( LocalForward forward in localForward )
 				{
-					if ( newPiece._discard )
+					if ( forward._discard )
 						continue;
 
 					FieldBuilder rl = new FieldBuilder( '+' );
-					rl += "L" + newPiece._userID.ToString();
-					rl += UserCommand.BuildPath( newPiece._directory, newPiece._name );
-					rl += newPiece._diskLimit;
-					rl += newPiece._overLimit;
-					rl += newPiece._overValue;
-					rl += newPiece._sentMessage;
-					rl += newPiece._domainName;
+					rl += "L" + forward._userID.ToString();
+					rl += UserCommand.BuildPath( forward._directory, forward._name );
+					rl += forward._diskLimit;
+					rl += forward._overLimit;
+					rl += forward._overValue;
+					rl += forward._sentMessage;
+					rl += forward._domainName;
 					TagReply( rl );
 				}
 
@@ -561,19 +561,19 @@ namespace DataMaxNet.Commands
 				foreach( string address in remote )
 					TagReply( "+F" + address + "\r\n" );
 
-				foreach( LocalForward newPiece in local )
+				foreach( LocalForward forward in local )
 				{
-					if ( newPiece._discard )
+					if ( forward._discard )
 						continue;
 
 					FieldBuilder rl = new FieldBuilder( '+' );
-					rl += "L" + newPiece._userID.ToString();
-					rl += UserCommand.BuildPath( newPiece._directory, newPiece._name );
-					rl += newPiece._diskLimit;
-					rl += newPiece._overLimit;
-					rl += newPiece._overValue;
-					rl += newPiece._sentMessage;
-					rl += newPiece._domainName;
+					rl += "L" + forward._userID.ToString();
+					rl += UserCommand.BuildPath( forward._directory, forward._name );
+					rl += forward._diskLimit;
+					rl += forward._overLimit;
+					rl += forward._overValue;
+					rl += forward._sentMessage;
+					rl += forward._domainName;
 					TagReply( rl );
 				}
 
@@ -655,19 +655,19 @@ namespace DataMaxNet.Commands
 					TagReply( "+F" + address + "\r\n" );
 			}
 
-			foreach( LocalForward newPiece in localForward )
+			foreach( LocalForward forward in localForward )
 			{
-				if ( newPiece._discard )
+				if ( forward._discard )
 					continue;
 
 				FieldBuilder rl = new FieldBuilder( '+' );
-				rl += "L" + newPiece._userID.ToString();
-				rl += UserCommand.BuildPath( newPiece._directory, newPiece._name );
-				rl += newPiece._diskLimit;
-				rl += newPiece._overLimit;
-				rl += newPiece._overValue;
-				rl += newPiece._sentMessage;
-				rl += newPiece._domainName;
+				rl += "L" + forward._userID.ToString();
+				rl += UserCommand.BuildPath( forward._directory, forward._name );
+				rl += forward._diskLimit;
+				rl += forward._overLimit;
+				rl += forward._overValue;
+				rl += forward._sentMessage;
+				rl += forward._domainName;
 				TagReply( rl );
 			}
 

@@ -122,7 +122,7 @@ namespace DataMaxNet.Commands
 				exec.ExecuteNonQuery();
 
 				if( _smartHostAddress.Length > 0 )
-					CmdDomainBase.StupidCheck( sql, _smartHostAddress, _domainID );
+					CmdDomainBase.ClearSmartHostIfLocal( sql, _smartHostAddress, _domainID );
 
 				if( warn )
 					Warn();

@@ -39,10 +39,10 @@ namespace DataMaxNet.Commands {
 					return;
 				}
 
-				string EmailAddress = reader.GetString(0);
+				string UserName = reader.GetString(0);
 				reader.Close();
 
-				/* 1. MD5 the e-mail address
+				/* 1. MD5 the user name
 				 * 2. XOR the MD5 with the password (up to 16 bytes)
 				 * 3. Sum the XORed bytes into a 16-bit checksum
 				 * 4. Append the 2 checksum bytes to the end of the XOR
@@ -51,12 +51,12 @@ namespace DataMaxNet.Commands {
 				 */
 
 				MD5CryptoServiceProvider MD5Prov;
-				byte[] AddressAscii, MD5, PasswordAscii, PaddedXOR;
+				byte[] UserNameAscii, MD5, PasswordAscii, PaddedXOR;
 				short BitSum;
 
 				MD5Prov = new MD5CryptoServiceProvider();
-				AddressAscii = Encoding.ASCII.GetBytes(EmailAddress);
-				MD5 = MD5Prov.ComputeHash(AddressAscii);
+				UserNameAscii = Encoding.ASCII.GetBytes(UserName);
+				MD5 = MD5Prov.ComputeHash(UserNameAscii);
 				PasswordAscii = Encoding.ASCII.GetBytes(password);
 				PaddedXOR = new byte[18]; // 16 (MD5) + 2 (Checksum)
 				Array.Clear(PaddedXOR, 0, 16);

@@ -25,11 +25,11 @@ namespace DataMaxNet.Commands {
 			}
 		}
 
-		private class Rules {
+		private class Rule {
 			public int Sequence;
 			public FieldBuilder dat;
 
-			public Rules(int seq, string type) {
+			public Rule(int seq, string type) {
 				Sequence = seq;
 				dat = new FieldBuilder('+');
 				dat += type;
@@ -41,7 +41,7 @@ namespace DataMaxNet.Commands {
 
 			ArrayList A = new ArrayList();
 			int sequence = 0;
-			Rules cur = null;
+			Rule cur = null;
 
 			while (rdr.Read()) {
 				int seq;
@@ -49,7 +49,7 @@ namespace DataMaxNet.Commands {
 
 				if (seq != sequence) {
 					sequence = seq;
-					cur = new Rules(sequence, prefix);
+					cur = new Rule(sequence, prefix);
 					A.Add(cur);
 				}
 
@@ -72,18 +72,18 @@ namespace DataMaxNet.Commands {
 
 			int x = 0;
 
-			foreach (Rules r in A) {
+			foreach (Rule r in A) {
 				r.dat += 0;
 			}
 
 			while (rdr.Read()) {
 				int seq = rdr.GetInt32(0);
-				for (; x < A.Count && seq > ((Rules)A[x]).Sequence; x++) ;
+				for (; x < A.Count && seq > ((Rule)A[x]).Sequence; x++) ;
 
 				if (x >= A.Count)
 					break;
 
-				cur = (Rules)A[x];
+				cur = (Rule)A[x];
 
 				cur.dat += rdr.GetByte(1);
 				cur.dat += DBPool.GetNullString(rdr, 2);
@@ -94,7 +94,7 @@ namespace DataMaxNet.Commands {
 
 			rdr.Close();
 
-			foreach (Rules r in A) {
+			foreach (Rule r in A) {
 				r.dat += 0;
 				TagReply(r.dat);
 			}

@@ -449,22 +449,22 @@ namespace DataMaxNet
 			DataMax.ConnectionList Hosts = DataMax.GetServiceConnections(ServiceType.QueueMax);
 			foreach (UserConnection q in Hosts)
 			{
-				q.QueMaxUpdate(i++, n);
+				q.QueueMaxUpdate(i++, n);
 			}
 			DataMax.Log("QueueMax connected", EventLogEntryType.SuccessAudit);
 			return true;
 		}
 
-		public void QueMaxUpdate(int id, int queueCount) {
+		public void QueueMaxUpdate(int id, int queueCount) {
 			if (_serviceType == ServiceType.QueueMax) {
 				Queue("00" + id.ToString() + "\x1F" + queueCount.ToString() + "\r\n");
 			}
 		}
 
 		private void Cleanup() {
-			ServiceType b4 = _serviceType;
+			ServiceType previousType = _serviceType;
 			_serviceType = ServiceType.None;
-			if (b4 == ServiceType.QueueMax) {
+			if (previousType == ServiceType.QueueMax) {
 				int n;
 				lock (typeof(UserConnection)) {
 					n = --_TotalQueue;
@@ -473,10 +473,10 @@ namespace DataMaxNet
 				DataMax.ConnectionList Hosts = DataMax.GetServiceConnections(ServiceType.QueueMax);
 				foreach (UserConnection q in Hosts)
 				{
-					q.QueMaxUpdate(i++, n);
+					q.QueueMaxUpdate(i++, n);
 				}
 				DataMax.Log("QueueMax disconnected", EventLogEntryType.SuccessAudit);
-			} else if (b4 == ServiceType.POPMax) {
+			} else if (previousType == ServiceType.POPMax) {
 				lock (typeof(UserConnection)) {
 					--_TotalPOP;
 				}
@@ -492,7 +492,7 @@ namespace DataMaxNet
 					}
 				}
 				DataMax.Log("POPMax(" + _hostName + ") disconnected", EventLogEntryType.SuccessAudit);
-			} else if (b4 == ServiceType.IMAPMax) {
+			} else if (previousType == ServiceType.IMAPMax) {
 				lock (typeof(UserConnection)) {
 					--_TotalIMAP;
 				}
@@ -508,7 +508,7 @@ namespace DataMaxNet
 					}
 				}
 				DataMax.Log("IMAPMax(" + _hostName + ") disconnected", EventLogEntryType.SuccessAudit);
-			} else if (b4 == ServiceType.SMTPMax) {
+			} else if (previousType == ServiceType.SMTPMax) {
 				lock (typeof(UserConnection)) {
 					--_TotalSMTP;
 				}
