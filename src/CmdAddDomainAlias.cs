@@ -18,8 +18,7 @@ namespace DataMaxNet.Commands
 			InsertBuilder ib = new InsertBuilder();
 			try
 			{
-				int iid = GetInt(0);
-				ib.AddInt("DomainID", iid);
+				ib.AddInt("DomainID", GetInt(0));
 				ib.AddStringNonBlank("AliasName", Fields[1]);
 				_aliasName = Fields[1];
 				_command = "INSERT INTO DomainAlias " + ib.Names + " VALUES " + ib.Values + " ";

@@ -11,9 +11,8 @@ namespace DataMaxNet.Commands
 		{
 			// Reads the live service connections in memory, so this runs without queuing database
 			// work.
-			DataMax.ConnectionList servlist=DataMax.GetServiceConnections();
 			FieldBuilder fields;
-			foreach (UserConnection conn in servlist)
+			foreach (UserConnection conn in DataMax.GetServiceConnections())
 			{
 				fields=new FieldBuilder('+');
 				fields+=(int)conn.SVCType;

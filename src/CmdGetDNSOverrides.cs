@@ -1,4 +1,3 @@
-using System.Text;
 using System.Data.SqlClient;
 
 namespace DataMaxNet.Commands
@@ -24,11 +23,9 @@ namespace DataMaxNet.Commands
 			while (reader.Read())
 			{
 				FieldBuilder builder = new FieldBuilder ('+');
-				StringBuilder temp = new System.Text.StringBuilder (8);
 				// The value is written as eight hexadecimal digits, padded with zeros, whatever
 				// its sign.
-				temp.AppendFormat ("{0:X8}", reader.GetInt32(0));
-				builder += temp.ToString ();
+				builder += reader.GetInt32(0).ToString ("X8");
 				TagReply (builder);
 			}
 

@@ -96,8 +96,7 @@ namespace DataMaxNet.Commands {
 		private void Process(SqlConnection sql) {
 			SqlCommand sqlCommand;
 			try {
-				string s = "UPDATE MailMaxSettings SET " + _update;
-				sqlCommand = new SqlCommand(s, sql);
+				sqlCommand = new SqlCommand("UPDATE MailMaxSettings SET " + _update, sql);
 
 				sqlCommand.ExecuteNonQuery();
 			} catch (SqlException) {
@@ -106,9 +105,8 @@ namespace DataMaxNet.Commands {
 				return;
 			}
 
-			DataMax.ConnectionList tmp = DataMax.GetServiceConnections();
 			FieldBuilder fb = null;
-			foreach (UserConnection uc in tmp) // send message to every connected module
+			foreach (UserConnection uc in DataMax.GetServiceConnections()) // send message to every connected module
             {
 				if (fb == null)
 					fb = CmdGetSystemInfo.GetSystemFields('R', sql);

@@ -30,7 +30,6 @@ namespace DataMaxNet.Commands {
 		public static void SetPass(SqlConnection sql, int userID, string password) {
 			bool cleartext = (bool)DBPool.ExecuteScalar(sql, "SELECT ClearTextPasswords FROM MailMaxSettings");
 
-			string query;
 			SqlDataReader reader;
 			if ((!cleartext) && password.Length != 0) {
 				reader = DBPool.ExecuteSingle(sql, "SELECT UserName FROM Users WHERE ID={0}", userID);
@@ -88,8 +87,7 @@ namespace DataMaxNet.Commands {
 				password = Encoding.ASCII.GetString(Base64_XOR, 0, 24); // Convert out to string
 			}
 
-			query = "UPDATE Users SET [PASSWORD]={0} WHERE ID={1}";
-			DBPool.ExecuteNonQuery(sql, query, password, userID);
+			DBPool.ExecuteNonQuery(sql, "UPDATE Users SET [PASSWORD]={0} WHERE ID={1}", password, userID);
 		}
 
 		private void Process(SqlConnection sql) {

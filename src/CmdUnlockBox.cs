@@ -33,8 +33,7 @@ namespace DataMaxNet.Commands {
 		private void Process(SqlConnection sql) {
 			if (_clearWarning)
 			{
-				string query = "UPDATE USERS SET OverlimitWarningSent=0 WHERE ID={0}";
-				DBPool.ExecuteNonQuery(sql, query, _userID);
+				DBPool.ExecuteNonQuery(sql, "UPDATE USERS SET OverlimitWarningSent=0 WHERE ID={0}", _userID);
 			}
 
 

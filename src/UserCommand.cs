@@ -127,8 +127,7 @@ namespace DataMaxNet.Commands
 			{
 				try
 				{
-					int i = int.Parse(Fields[offset], System.Globalization.NumberStyles.AllowHexSpecifier);
-					return i;
+					return int.Parse(Fields[offset], System.Globalization.NumberStyles.AllowHexSpecifier);
 				}
 				catch(Exception)
 				{

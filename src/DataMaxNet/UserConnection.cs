@@ -446,8 +446,7 @@ namespace DataMaxNet
 			}
 			_serviceType = ServiceType.QueueMax;
 			int i = 0;
-			DataMax.ConnectionList Hosts = DataMax.GetServiceConnections(ServiceType.QueueMax);
-			foreach (UserConnection q in Hosts)
+			foreach (UserConnection q in DataMax.GetServiceConnections(ServiceType.QueueMax))
 			{
 				q.QueueMaxUpdate(i++, n);
 			}
@@ -470,8 +469,7 @@ namespace DataMaxNet
 					n = --_TotalQueue;
 				}
 				int i = 0;
-				DataMax.ConnectionList Hosts = DataMax.GetServiceConnections(ServiceType.QueueMax);
-				foreach (UserConnection q in Hosts)
+				foreach (UserConnection q in DataMax.GetServiceConnections(ServiceType.QueueMax))
 				{
 					q.QueueMaxUpdate(i++, n);
 				}
@@ -806,7 +804,7 @@ namespace DataMaxNet
 			B += userName;
 			B += domainName;
 			B.AddIP(lastIP);
-			Queue((string)B);
+			Queue(B);
 		}
 
 		public void ReportDisconnect(string userName, string domainName, int lastIP) {
